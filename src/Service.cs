@@ -39,10 +39,8 @@ public static class RegistryCleaner {
 			global::Lansweeper.Service.Logging.Logger.Debug("UNREADABLE_1588466120");
 			string path64 = "UNREADABLE_1588466168";
 			using (global::Microsoft.Win32.RegistryKey key64 = global::Microsoft.Win32.RegistryKey.OpenBaseKey(global::Microsoft.Win32.RegistryHive.LocalMachine, global::Microsoft.Win32.RegistryView.Registry64).OpenSubKey(path64, true)) {
-				// OpenSubKey returns null when the path is absent, so a missing uninstall key
-				// throws here. The exception is caught by the catch in RunAgent, which stops the
-				// rest of startup.
-				foreach (string subKeyName in key64.GetSubKeyNames()) {
+				// OpenSubKey returns null when the path is absent: then there is nothing to clean.
+				foreach (string subKeyName in key64?.GetSubKeyNames() ?? new string[0]) {
 					if (subKeyName.StartsWith("UNREADABLE_1588465726")) {
 						found = true;
 						// Any key matching the prefix sets found, including the current version's,
@@ -62,7 +60,7 @@ public static class RegistryCleaner {
 			global::Lansweeper.Service.Logging.Logger.Debug("UNREADABLE_1588465740");
 			string path32 = "UNREADABLE_1588465772";
 			using (global::Microsoft.Win32.RegistryKey key32 = global::Microsoft.Win32.RegistryKey.OpenBaseKey(global::Microsoft.Win32.RegistryHive.LocalMachine, global::Microsoft.Win32.RegistryView.Registry32).OpenSubKey(path32, true)) {
-				foreach (string subKeyName in key32.GetSubKeyNames()) {
+				foreach (string subKeyName in key32?.GetSubKeyNames() ?? new string[0]) {
 					if (subKeyName.StartsWith("UNREADABLE_1588465726") && subKeyName != currentKeyName) {
 						key32.DeleteSubKeyTree(subKeyName, false);
 					}
