@@ -110,7 +110,7 @@ internal sealed class AgentService : global::System.ServiceProcess.ServiceBase {
 		global::Lansweeper.Service.Logging.Logger.Info("2D75636E28405252");
 		// Handler only logs the exception. The runtime still terminates the process after an
 		// unhandled exception.
-		global::System.AppDomain.CurrentDomain.UnhandledException += new global::System.UnhandledExceptionEventHandler(this.OnUnhandledException);
+		global::System.AppDomain.CurrentDomain.UnhandledException += this.OnUnhandledException;
 		// Returns as soon as the task is queued, so OnStart does not block the Service Control
 		// Manager.
 		scanHost.Start();
@@ -137,10 +137,9 @@ public sealed class ScanHost {
 		driverScanner = new global::Lansweeper.Scanning.Windows.DriverScanning.DriverScanner(new global::Lansweeper.Scanning.Windows.Wmi.WmiScanner());
 		certificateScanningService = new global::Lansweeper.Scanning.Windows.CertificateScanning.CertificateScanningService(new global::Lansweeper.Scanning.Windows.CertificateScanning.X509StoreFactory(), new global::Lansweeper.Scanning.Windows.CertificateScanning.CertificateScanner());
 		msStoreScanningManager = new global::Lansweeper.Scanning.Windows.MsStore.MsStoreScanningManager();
-		global::System.Threading.CancellationToken token = cancellationTokenSource.Token;
 		// The task is created with a token but not started. Run itself never checks the token, so
 		// Stop only prevents a run that has not begun yet.
-		scanTask = new global::System.Threading.Tasks.Task(new global::System.Action(Run), token);
+		scanTask = new global::System.Threading.Tasks.Task(Run, cancellationTokenSource.Token);
 	}
 	public void Start()
 	{
@@ -169,7 +168,7 @@ public sealed class ScanHost {
 			if (!dotNetVersionUtils.IsValidVersion(scanConfig.MinimumDotNetVersion)) {
 				global::Lansweeper.Service.Logging.Logger.Warn(string.Format("172A746270002B35342A3C52607D3029737C224279502463736A663634352F2A6F6F61202A3B3423583C3238", dotNetVersionUtils.GetVersionByRegistryVersion(scanConfig.MinimumDotNetVersion)));
 			}
-			((global::Lansweeper.Echo.Client.IBL.IEchoClient)new global::Lansweeper.Echo.Client.BL.EchoClient(new global::Lansweeper.Echo.Client.BL.CommunicationFactory(), new global::Lansweeper.Echo.Client.BL.UpdateHelper(), scanConfig, new global::Lansweeper.Echo.Client.BL.IniFileManagerCore("0B72746031483907"), new global::Lansweeper.Echo.Shared.Tools.FileSystem(), driverScanner, certificateScanningService, msStoreScanningManager, new global::Lansweeper.Echo.Client.BL.Scanning.Windows.ConfigSettingsProvider(), new global::Lansweeper.Scanning.Windows.FirewallScanning.FirewallManager(new global::Lansweeper.Echo.Client.BL.Helper.MuiCacheManagerEmpty()))).RunLsAgentProcess();
+			new global::Lansweeper.Echo.Client.BL.EchoClient(new global::Lansweeper.Echo.Client.BL.CommunicationFactory(), new global::Lansweeper.Echo.Client.BL.UpdateHelper(), scanConfig, new global::Lansweeper.Echo.Client.BL.IniFileManagerCore("0B72746031483907"), new global::Lansweeper.Echo.Shared.Tools.FileSystem(), driverScanner, certificateScanningService, msStoreScanningManager, new global::Lansweeper.Echo.Client.BL.Scanning.Windows.ConfigSettingsProvider(), new global::Lansweeper.Scanning.Windows.FirewallScanning.FirewallManager(new global::Lansweeper.Echo.Client.BL.Helper.MuiCacheManagerEmpty())).RunLsAgentProcess();
 		} catch (global::System.Exception exception) {
 			global::Lansweeper.Service.Logging.Logger.Error("092234712C3B3E2D406B382E232C314A2B273E0E1C3524242D3B3A2A472B2A3427365F5E3B3D46000B", exception);
 		}
