@@ -1,4 +1,5 @@
 using Lansweeper.Echo.Client.BL.Scanning.Windows;
+using Lansweeper.Echo.Client.IBL;
 using Lansweeper.Echo.Server.Domain;
 using Lansweeper.Echo.Shared.Tools;
 using Lansweeper.IScanning.MsStore;
@@ -75,7 +76,7 @@ namespace Lansweeper.Echo.Client.BL {
 			return null;
 		}
 	}
-	public class EchoClient : global::Lansweeper.Echo.Client.IBL.IEchoClient {
+	public class EchoClient : IEchoClient {
 		private readonly CommunicationFactory communicationFactory;
 		private readonly UpdateHelper updateHelper;
 		private readonly IScanConfig scanConfig;
